@@ -1,8 +1,10 @@
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows;
+using System.Windows.Forms;
 using Application = System.Windows.Forms.Application;
 using Button = System.Windows.Forms.Button;
 using Clipboard = System.Windows.Forms.Clipboard;

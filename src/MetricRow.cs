@@ -89,7 +89,8 @@ sealed class MetricRow(MetricSetting setting, SettingsModel owner) : INotifyProp
     {
         get => (int)Setting.Reset;
         // Relies on ResetNames being in the same order as the ResetDisplay values.
-        set { if (value >= 0) Setting.Reset = (ResetDisplay)value; }
+        // Notified like the other choices, so the settings window sees the change and lights 套用.
+        set { if (value >= 0) { Setting.Reset = (ResetDisplay)value; Notify(nameof(ResetIndex)); } }
     }
 
     /// <summary>

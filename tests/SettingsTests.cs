@@ -75,17 +75,24 @@ public class SettingsModelTests
         Assert.Equal(("", MetricInfo.DefaultLabel(Metric.Week), false), (row.Setting.Label, row.Label, row.CanReset));
     }
 
+    /// <summary>
+    /// The settings window hears of each choice through PropertyChanged, to redraw the icon and light 套用.
+    /// </summary>
     [Fact]
-    public void Percent_is_chosen_only_for_metrics_on_the_icon()
+    public void Choices_are_reported_and_percent_needs_the_icon()
     {
         var row = new SettingsModel(new AppSettings()).Rows[0];
+        var reported = new List<string?>();
+        row.PropertyChanged += (_, e) => reported.Add(e.PropertyName);
         row.IconIndex = 1;
         Assert.False(row.CanChoosePercent);
+        // A combo box with no selection gives -1, which changes nothing.
         row.IconIndex = -1;
+        row.ResetIndex = -1;
         Assert.False(row.Setting.ShowOnIcon);
-        row.IconIndex = 0;
-        row.PercentIndex = 1;
-        Assert.True(row.CanChoosePercent && row.Setting.ShowRemaining);
+        row.ResetIndex = 2;
+        Assert.Equal(ResetDisplay.ClockThenCountdown, row.Setting.Reset);
+        Assert.Equal([nameof(MetricRow.CanChoosePercent), nameof(MetricRow.ResetIndex)], reported);
     }
 
     [Fact]

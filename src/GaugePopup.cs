@@ -134,9 +134,9 @@ sealed class GaugePopup : PopupForm
 
         using var highlight = new SolidBrush(Theme.Highlight);
         // As in TooltipPopup, the highlight and the note show only when set, and the footer always.
-        foreach (var (text, brush) in new[] { (Highlight, highlight), (Note, secondary), (Footer, ink) })
+        foreach (var (text, brush, always) in new[] { (Highlight, highlight, false), (Note, secondary, false), (Footer, ink, true) })
         {
-            if (text.Length == 0 && brush != ink) continue;
+            if (text.Length == 0 && !always) continue;
             width = Math.Max(width, TextWidth(text, font));
             if (draw) g.DrawString(text, font, brush, pad, y, format);
             y += font.GetHeight(g);

@@ -166,13 +166,15 @@ sealed partial class SettingsWindow
 		MenuScaleBox.SelectedIndex, AutoStartEnabled,
 		GaugeTitleSwitch.IsChecked == true, GaugeTitleBox.Text });
 
-	// Skipped while the constructor is still building the editors.
+	// Skipped while the constructor is still building the editors, and while the gauge list is
+	// being rebuilt.
 	void UpdateApplyButton()
 	{
 		// Editors and row handlers can fire while the constructor is still running, before every
 		// field that CurrentState reads exists, so the comparison is skipped until estimateEditor
-		// is assigned.
-		if (model is null || estimateEditor is null) return;
+		// is assigned. Replacing the gauge items can clear the selection for a moment, and
+		// SelectedGaugeScale has nothing to read until SetGaugeScaleItems selects again.
+		if (model is null || estimateEditor is null || GaugeScaleBox.SelectedItem is null) return;
 		ApplyButton.IsEnabled = CurrentState() != appliedState;
 	}
 

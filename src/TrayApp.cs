@@ -3,40 +3,7 @@ using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Windows;
 using System.Windows.Forms;
-using Application = System.Windows.Forms.Application;
-using Button = System.Windows.Forms.Button;
-using Clipboard = System.Windows.Forms.Clipboard;
-using Color = System.Drawing.Color;
-using ComboBox = System.Windows.Forms.ComboBox;
-using Control = System.Windows.Forms.Control;
-using CheckBox = System.Windows.Forms.CheckBox;
-using Cursor = System.Windows.Forms.Cursors;
-using DialogResult = System.Windows.Forms.DialogResult;
-using Drawing2D = System.Drawing.Drawing2D;
-using Environment = System.Environment;
-using FontStyle = System.Drawing.FontStyle;
-using Graphics = System.Drawing.Graphics;
-using Icon = System.Drawing.Icon;
-using Label = System.Windows.Forms.Label;
-using Keys = System.Windows.Forms.Keys;
-using MenuStrip = System.Windows.Forms.MenuStrip;
-using PointF = System.Drawing.PointF;
-using Rectangle = System.Drawing.Rectangle;
-using Screen = System.Windows.Forms.Screen;
-using SizeF = System.Drawing.SizeF;
-using NotifyIcon = System.Windows.Forms.NotifyIcon;
-using Point = System.Drawing.Point;
-using SystemIcon = System.Drawing.SystemIcons;
-using Timer = System.Windows.Forms.Timer;
-using ToolStripDropDown = System.Windows.Forms.ToolStripDropDown;
-using ToolStripDropDownMenu = System.Windows.Forms.ToolStripDropDownMenu;
-using ToolStripItem = System.Windows.Forms.ToolStripItem;
-using ToolStripMenuItem = System.Windows.Forms.ToolStripMenuItem;
-using ToolStripSeparator = System.Windows.Forms.ToolStripSeparator;
-using ContextMenuStrip = System.Windows.Forms.ContextMenuStrip;
-using ToolStripDropDownDirection = System.Windows.Forms.ToolStripDropDownDirection;
 
 namespace OhMyToken;
 
@@ -268,7 +235,7 @@ internal sealed class TrayApp : ApplicationContext
         // WPF windows need an Application. OnExplicitShutdown keeps closing the settings window
         // from ending the WPF side while the tray keeps running.
         if (System.Windows.Application.Current != null) return;
-        var application = new System.Windows.Application
+        new System.Windows.Application
         {
             ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown,
             ThemeMode = System.Windows.ThemeMode.System
@@ -305,7 +272,6 @@ internal sealed class TrayApp : ApplicationContext
     void UpdateTray()
     {
         UpdateText();
-        var theme = Theme.Get(settings.Theme);
         StyleMenu(menu, settings.MenuScale);
         // GetHicon creates an unmanaged icon handle that Icon.FromHandle does not own, so the old
         // handle is destroyed explicitly once the new icon has replaced it.
@@ -539,13 +505,13 @@ internal sealed class TrayApp : ApplicationContext
         var rows = metrics.Select((m, row) => (m, row)).Where(x => x.m.ShowOnIcon).Select(x =>
         {
             var limit = limits.Find(l => l.Metric == x.m.Metric);
-            return (x.m, limit, IconColor(x.row, theme));
+            return (x.m, limit, Color: IconColor(x.row, theme));
         }).ToList();
         // Three or more metrics on the icon are drawn as bars; fewer are drawn as numbers. With
         // none selected, a "C" is drawn in the first row's colour.
         if (rows.Count >= 3)
-            return IconRenderer.DrawBars(size, rows.Select(x => new IconBar(x.limit == null ? 0 : Shown(x.limit, x.m), x.Item3)).ToArray());
-        var numbers = rows.Select(x => Number(IconText(x.limit, x.m), x.Item3)).ToList();
+            return IconRenderer.DrawBars(size, rows.Select(x => new IconBar(x.limit == null ? 0 : Shown(x.limit, x.m), x.Color)).ToArray());
+        var numbers = rows.Select(x => Number(IconText(x.limit, x.m), x.Color)).ToList();
         if (numbers.Count == 0) numbers.Add(Number("C", IconColor(0, theme)));
         return IconRenderer.Draw(size, numbers);
     }

@@ -45,7 +45,7 @@ sealed partial class SettingsWindow
 	string appliedState = "";
 
 	public SettingsWindow(AppSettings settings, bool autoStartEnabled, DateTime sampleReset,
-		(string, DateTime) next, Func<IEnumerable<MetricSetting>, Theme, int, System.Drawing.Bitmap> renderIcon)
+		(string Label, DateTime Until) next, Func<IEnumerable<MetricSetting>, Theme, int, System.Drawing.Bitmap> renderIcon)
 	{
 		this.settings = settings;
 		this.renderIcon = renderIcon;
@@ -57,17 +57,17 @@ sealed partial class SettingsWindow
 		UpdateIconPreview();
 		// This is recomputed on every call, so the countdown preview moves with each timer tick.
 		TimeSpan left() => sampleReset - DateTime.Now;
-		countdownEditor = new FormatEditor("倒數", settings.CountdownTemplate, "-{HH}:{mm}",
+		countdownEditor = new FormatEditor("倒數", settings.CountdownTemplate, TimeFormat.DefaultCountdown,
 			f => TimeFormat.Countdown(f, left()));
-		resetEditor = new FormatEditor("重置時間", settings.ResetTemplate, "{MM}/{dd} {HH}:{mm} 重置",
+		resetEditor = new FormatEditor("重置時間", settings.ResetTemplate, TimeFormat.DefaultReset,
 			f => TimeFormat.Clock(f, sampleReset));
 		TextBoxes.HideClearButton(SoonHoursBox);
 		SoonHoursBox.PreviewTextInput += SoonHoursBox_PreviewTextInput;
 		SoonHoursBox.LostFocus += SoonHoursBox_LostFocus;
 		SoonHoursBox.Text = settings.SoonHours.ToString();
 		SoonHoursBox.TextChanged += (_, _) => UpdateApplyButton();
-		estimateEditor = new FormatEditor("預計", settings.EstimateTemplate, "預計 {item} {MM}/{dd} {HH}:{mm} 重置",
-			f => TimeFormat.Clock(f, next.Item2, next.Item1));
+		estimateEditor = new FormatEditor("預計", settings.EstimateTemplate, TimeFormat.DefaultEstimate,
+			f => TimeFormat.Clock(f, next.Until, next.Label));
 		foreach (var block in new UIElement[] { countdownEditor, resetEditor, SoonRow(), estimateEditor })
 		{
 			// Dividers go only between blocks, never before the first one.
@@ -317,11 +317,10 @@ sealed partial class SettingsWindow
 		// capped by the work area.
 		var factor = settings.SettingsScale / 100.0;
 		var work = SystemParameters.WorkArea;
-		var base_ = new Size(BaseWidth, BaseHeight);
 		Root.LayoutTransform = new ScaleTransform(factor, factor);
 		// Never larger than the screen's work area; the scroll viewer takes the rest.
-		Width = Math.Min(base_.Width * factor, work.Width);
-		Height = Math.Min(base_.Height * factor, work.Height);
+		Width = Math.Min(BaseWidth * factor, work.Width);
+		Height = Math.Min(BaseHeight * factor, work.Height);
 		// Before the window is loaded, WindowStartupLocation="CenterScreen" places it; only a
 		// later rescale has to recentre it by hand.
 		if (!IsLoaded) return;

@@ -150,7 +150,7 @@ internal static partial class UsageClient
     /// </summary>
     private static Version VersionOf(string path)
     {
-        var m = System.Text.RegularExpressions.Regex.Match(path, @"anthropic\.claude-code-(\d+\.\d+\.\d+)");
+        var m = Regex.Match(path, @"anthropic\.claude-code-(\d+\.\d+\.\d+)");
         return m.Success ? Version.Parse(m.Groups[1].Value) : new Version();
     }
 }

@@ -17,11 +17,11 @@ internal static class WindowEffects
     [DllImport("dwmapi.dll")]
     private static extern int DwmSetWindowAttribute(IntPtr handle, int attribute, ref int value, int size);
 
-    public static void RoundCorners(IntPtr handle, System.Drawing.Color border)
+    public static void RoundCorners(IntPtr handle, Color border)
     {
         var round = DWMWCP_ROUND;
         DwmSetWindowAttribute(handle, DWMWA_WINDOW_CORNER_PREFERENCE, ref round, sizeof(int));
-        var color = System.Drawing.ColorTranslator.ToWin32(border); // 0x00BBGGRR
+        var color = ColorTranslator.ToWin32(border); // 0x00BBGGRR
         DwmSetWindowAttribute(handle, DWMWA_BORDER_COLOR, ref color, sizeof(int));
     }
 }
@@ -30,10 +30,10 @@ internal static class WindowEffects
 internal sealed class FluentMenuRenderer : System.Windows.Forms.ToolStripRenderer
 {
     private Theme _theme;
-    private int _s;
+    private int _scale;
     private const float HoverInk = 0.09f;
 
-    public FluentMenuRenderer(Theme theme, int scale) { _theme = theme; _s = scale; }
+    public FluentMenuRenderer(Theme theme, int scale) { _theme = theme; _scale = scale; }
     /// <summary>
     /// 91% surface plus 9% ink. The weights sum to 1, so no channel exceeds 255; a white surface
     /// with black ink gives 232.
@@ -54,10 +54,10 @@ internal sealed class FluentMenuRenderer : System.Windows.Forms.ToolStripRendere
         if (!e.Item.Selected) return;
         e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         using var b = new SolidBrush(Hover);
-        // _s is a percent scale: at 150, the inset is 9px and the radius 18px. Integer division
+        // _scale is a percent scale: at 150, the inset is 9px and the radius 18px. Integer division
         // truncates.
-        var inset = 6 * _s / 100;
-        var r = 12 * _s / 100;
+        var inset = 6 * _scale / 100;
+        var r = 12 * _scale / 100;
         e.Graphics.FillRoundedRectangle(b,
             new Rectangle(inset, 0, e.Item.Width - inset * 2, e.Item.Height), new Size(r, r));
     }
@@ -68,7 +68,7 @@ internal sealed class FluentMenuRenderer : System.Windows.Forms.ToolStripRendere
     }
     protected override void OnRenderSeparator(System.Windows.Forms.ToolStripSeparatorRenderEventArgs e)
     {
-        using var p = new System.Drawing.Pen(Hover);
+        using var p = new Pen(Hover);
         // The separator reuses the hover color so it matches the selection tint.
         e.Graphics.DrawLine(p, 0, e.Item.Height / 2, e.Item.Width, e.Item.Height / 2);
     }

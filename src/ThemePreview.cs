@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Media = System.Windows.Media;
 
 namespace OhMyToken;
 
@@ -76,5 +75,5 @@ internal static class ThemePreview
     /// <summary>
     /// Alpha is dropped, so every brush is fully opaque.
     /// </summary>
-    static SolidColorBrush Brush(System.Drawing.Color c) => new(Media.Color.FromRgb(c.R, c.G, c.B));
+    static SolidColorBrush Brush(System.Drawing.Color c) => new(Color.FromRgb(c.R, c.G, c.B));
 }
